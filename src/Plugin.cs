@@ -54,7 +54,7 @@ namespace UpgradeDowngrade
 			catch (Exception exception)
 			{
 				// the game must still start when a patch no longer fits
-				harmony.UnpatchSelf();
+				harmony.UnpatchAll(Guid); // only this mod's patches
 				enabled = false;
 				Log.LogError($"Patching failed, the mod is inactive (game update?): {exception}");
 			}
