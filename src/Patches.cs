@@ -163,7 +163,7 @@ namespace UpgradeDowngrade
 		{
 			// The index is found by method name, the same RightAwayMethod that TargetMethods used
 			// to select this target.
-			var index = Array.FindIndex(Upgrades.All, upgrades => upgrades.RightAwayMethod == __originalMethod.Name);
+			var index = Array.FindIndex(Upgrades.All, upgrade => upgrade.RightAwayMethod == __originalMethod.Name);
 			value = Effects.PurchaseChanged(index, _steamID, value);
 			// Returning false skips the game's method. This happens when the whole change lies
 			// beyond the limit, for example a fourth purchase under limit 3.
