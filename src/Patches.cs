@@ -49,8 +49,8 @@ namespace UpgradeDowngrade
 		{
 			// The enumerator keeps its outer instance in a field whose name ends in "__this".
 			// Single throws if there is no such field or more than one.
-			var compiledField = AccessTools.GetDeclaredFields(original.DeclaringType).Single(field => field.Name.EndsWith("__this"));
-			return ReadReplacer.Replace(instructions, original, Targets[original], compiledField);
+			var thisField = AccessTools.GetDeclaredFields(original.DeclaringType).Single(field => field.Name.EndsWith("__this"));
+			return ReadReplacer.Replace(instructions, original, Targets[original], thisField);
 		}
 	}
 
