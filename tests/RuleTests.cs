@@ -1,5 +1,5 @@
 /*
- * The rules the jobs rest on: how many purchases are active, how purchases and limit changes move
+ * The rules the features rest on: how many purchases are active, how purchases and limit changes move
  * the applied effect, whose limit applies and when it is sent, the stats list's rewrite and the
  * check that a patched game method still has the reads the mod expects.
  */

@@ -1,5 +1,5 @@
 /*
- * One test for each job of the mod, run as the game runs it: players start through the game
+ * One test for each feature of the mod, run as the game runs it: players start through the game
  * stand-in, purchases go through its shop, and time passes in the host's frames.
  */
 using System.Linq;
@@ -10,7 +10,7 @@ using Xunit;
 
 namespace UpgradeDowngrade
 {
-	public class JobTests : GameTest
+	public class FeatureTests : GameTest
 	{
 		[Fact]
 		public void LoadBindsTheConfigAndPatchesTheReads()
